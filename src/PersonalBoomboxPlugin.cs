@@ -881,7 +881,7 @@ namespace PersonalBoombox.Patches
 
             int batteryValue = SyncedInstance<PluginConfig>.Instance.batteryValue;
             bool pocketValue = SyncedInstance<PluginConfig>.Instance.pocketCarryValue;
-            foreach(var boombox in PersonalBoomboxPlugin.data)
+            foreach(var boombox in PersonalBoomboxPlugin.data.Where(b => b.item != null))
             {
                 // Item
                 boombox.item.batteryUsage = batteryValue;
