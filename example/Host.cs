@@ -1,6 +1,4 @@
-// The start: the host's part, as BepInEx and the game would do it. Loads the plug-in, opens the
-// main menu and its report, hosts a game, answers terminal commands from standard input, then
-// spawns, uses and pockets each personal boombox.
+// The start: the host's part, as BepInEx and the game would do it.
 using BepInEx;
 using GameNetcodeStuff;
 using PersonalBoombox;
@@ -19,8 +17,7 @@ public static class Host
     {
         LoadPlugin(args.Length > 0 ? args[0] : "game");
         OpenMenu();
-        for (int frame = 0; frame < 1000 && Assets.BoomboxesLoading > 0; frame++)
-            MonoBehaviour.StepFrame();
+        WaitForBoomboxes();
         Console.WriteLine("\n== Report\n" + string.Join("\n", ClickReport()));
 
         Terminal terminal = HostGame();
@@ -34,7 +31,7 @@ public static class Host
         while ((line = Console.ReadLine()) != null)
         {
             node = Answer(terminal, node, line);
-            Console.WriteLine("> " + line + "\n" + (node?.displayText ?? "[There was no action supplied with the word.]"));
+            Console.WriteLine("> " + line + "\n" + (node?.displayText ?? "(no such command)"));
             if (node?.buyItemIndex >= 0)
                 Console.WriteLine("(buys " + terminal.buyableItemsList[node.buyItemIndex].itemName + ")");
         }
@@ -53,6 +50,12 @@ public static class Host
 
     public static string Playing(BoomboxItem boombox) => boombox.boomboxAudio.isPlaying ? "plays " + boombox.boomboxAudio.clip.name : "silent";
 
+    public static void WaitForBoomboxes()
+    {
+        for (int frame = 0; frame < 1000 && Assets.BoomboxesLoading > 0; frame++)
+            MonoBehaviour.StepFrame();
+    }
+
     public static PersonalBoomboxPlugin LoadPlugin(string gameFolder)
     {
         Paths.PluginPath = Path.Combine(gameFolder, "BepInEx", "plugins");
@@ -60,7 +63,7 @@ public static class Host
         return new GameObject("BepInEx_Manager").AddComponent<PersonalBoomboxPlugin>();
     }
 
-    // A scene is built hidden, then shown, so that every Awake runs before any Start.
+    // Scenes are built hidden, then shown, so every Awake runs before any Start.
     public static void OpenMenu()
     {
         var scene = new GameObject("Main Menu");
@@ -74,7 +77,6 @@ public static class Host
         scene.SetActive(true);
     }
 
-    // Returns the texts that the report shows.
     public static string[] ClickReport()
     {
         var button = Object.FindObjectsOfType<Button>(false).Last();
@@ -82,7 +84,6 @@ public static class Host
         return button.transform.parent.Find("Scroll View").GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
     }
 
-    // The round, a terminal whose store sells the game's boombox, and the local player joining.
     public static Terminal HostGame()
     {
         NetworkManager.Singleton.StartHost();
@@ -103,7 +104,7 @@ public static class Host
         return terminal;
     }
 
-    // A verb keyword and one of its nouns, or after a node with options, the word of one of them.
+    // A verb and one of its nouns, or after a node with options, one of these.
     public static TerminalNode Answer(Terminal terminal, TerminalNode previous, string line)
     {
         string[] words = line.Trim().ToLowerInvariant().Split(new[] { ' ' }, 2);

@@ -42,8 +42,7 @@ namespace PersonalBoombox
 
         public static void LoadAssetBundle()
         {
-            string directoryName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(directoryName, "personalboombox"));
+            AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "personalboombox"));
 
             canvasPrefab = bundle.LoadAsset<GameObject>("Report Canvas");
             volumeControlCanvasPrefab = bundle.LoadAsset<GameObject>("Volume Control Canvas");
@@ -58,7 +57,7 @@ namespace PersonalBoombox
             {
                 if (!Directory.Exists(request.path))
                 {
-                    PersonalBoomboxPlugin.Instance.logger.LogWarning("Boombox folder does not exist: " + request.path);
+                    PersonalBoomboxPlugin.Instance.logger.LogWarning("No such folder: " + request.path);
                     continue;
                 }
 
@@ -80,7 +79,6 @@ namespace PersonalBoombox
                 feedback = new PBData.Feedback(),
                 name = Path.GetFileNameWithoutExtension(zipPath),
                 prefixName = Path.GetFileName(request.path.TrimEnd('/', '\\')),
-                description = string.Empty,
                 price = 60,
                 volume = 1f,
                 color = Color.white,
@@ -102,7 +100,6 @@ namespace PersonalBoombox
                         data.icon = Sprite.Create(icon, new Rect(0f, 0f, icon.width, icon.height), new Vector2(0.5f, 0.5f));
                     data.decal = ReadImage(data, archive, "decal", false);
 
-                    // The audio loader reads files.
                     string folder = Path.Combine(Path.GetTempPath(), "PersonalBoombox", data.prefixName, data.name);
                     foreach (var entry in archive.Entries.Where(e => audioTypes.ContainsKey(Path.GetExtension(e.Name).ToLowerInvariant())))
                     {
@@ -136,9 +133,7 @@ namespace PersonalBoombox
             prefab.name = "Personal Boombox " + data.prefixName + "/" + data.name;
 
             // Derived from the names, so host and clients with the same boomboxes agree.
-            uint hash;
-            using (MD5 md5 = MD5.Create())
-                hash = BitConverter.ToUInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(prefab.name)), 0);
+            uint hash = BitConverter.ToUInt32(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(prefab.name)), 0);
             typeof(NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<NetworkObject>(), hash);
 
             data.prefab = prefab;

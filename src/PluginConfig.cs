@@ -6,21 +6,12 @@ using Unity.Netcode;
 
 namespace PersonalBoombox
 {
-    /// <summary>
-    /// The local values (Default), the values in use (Instance), and whether these are the host's
-    /// (Synced).
-    /// </summary>
+    // The local values, the values in use, and whether these are the host's.
     public class SyncedInstance<T> where T : SyncedInstance<T>
     {
-        public static T Default { get; private set; }
+        public static T Default { get; protected set; }
         public static T Instance { get; private set; }
         public static bool Synced { get; internal set; }
-
-        protected void InitInstance(T instance)
-        {
-            Default = instance;
-            Instance = instance;
-        }
 
         internal static void SyncInstance(T instance)
         {
@@ -46,9 +37,10 @@ namespace PersonalBoombox
 
         public PluginConfig(ConfigFile config)
         {
-            InitInstance(this);
-            batteryValue = config.Bind("General", "Battery Usage", 600, "How long a full battery keeps a personal boombox playing, in seconds.").Value;
-            pocketCarryValue = config.Bind("General", "Play In Pocket", false, "Whether a personal boombox keeps playing when put into a pocket.").Value;
+            Default = this;
+            RevertSync();
+            batteryValue = config.Bind("General", "Battery Usage", 600, "Seconds that a full battery plays.").Value;
+            pocketCarryValue = config.Bind("General", "Play In Pocket", false, "Whether a pocketed boombox keeps playing.").Value;
         }
 
         // Network

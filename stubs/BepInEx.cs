@@ -1,4 +1,5 @@
-// Stand-in for BepInEx, the plug-in loader: plug-in attributes, paths, config files and logging.
+// Stand-in for BepInEx, the plug-in loader: plug-in attributes, paths, config files and logging,
+// and for HarmonyX's PatchAll(Type), which Lib.Harmony lacks.
 using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
@@ -9,14 +10,12 @@ using System.Reflection;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public string GUID { get; }
         public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
         public BepInProcess(string ProcessName) { }
@@ -77,7 +76,7 @@ namespace BepInEx.Configuration
             }
             catch (FormatException) { }
 
-            entries.Add((section, string.Format(CultureInfo.InvariantCulture, "## {0}\n# Setting type: {1}\n# Default value: {2}\n{3} = {4}\n", description, typeof(T).Name, defaultValue, key, entry.Value)));
+            entries.Add((section, string.Format(CultureInfo.InvariantCulture, "## {0}\n# Default value: {1}\n{2} = {3}\n", description, defaultValue, key, entry.Value)));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, string.Join("\n", entries.GroupBy(e => e.section).Select(g => "[" + g.Key + "]\n\n" + string.Join("\n", g.Select(e => e.text)))));
             return entry;
@@ -101,5 +100,13 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         private void Log(string level, object data) => Console.WriteLine("[{0,-7}:{1}] {2}", level, SourceName, data);
+    }
+}
+
+namespace HarmonyLib
+{
+    public static class HarmonyExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
     }
 }

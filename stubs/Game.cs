@@ -1,5 +1,4 @@
-// Stand-in for the game's own classes that the mod patches and uses: the menu, the network
-// manager, the round, the terminal store, items, the player and the boombox.
+// Stand-in for the game's classes that the mod patches and uses.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
@@ -79,14 +78,9 @@ public class Terminal : MonoBehaviour
 
 public class Battery
 {
-    public bool empty;
     public float charge;
 
-    public Battery(bool isEmpty, float newCharge)
-    {
-        empty = isEmpty;
-        charge = newCharge;
-    }
+    public Battery(bool isEmpty, float newCharge) => charge = newCharge;
 }
 
 public class GrabbableObject : NetworkBehaviour
@@ -98,10 +92,7 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void PocketItem() { }
 }
 
-/// <summary>
-/// The game's boombox: used, it plays a random song of its musicAudios; used again, or pocketed,
-/// it stops.
-/// </summary>
+// Used, it plays a random song of its musicAudios; used again or pocketed, it stops.
 public class BoomboxItem : GrabbableObject
 {
     private static readonly System.Random random = new System.Random();

@@ -1,5 +1,4 @@
-// Stand-in for Unity's Netcode for GameObjects: a NetworkManager whose peers live in this process,
-// network prefabs, and named messages delivered at once to the peer they name.
+// Stand-in for Netcode for GameObjects: peers in this process, network prefabs, named messages.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,7 +42,7 @@ namespace Unity.Netcode
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
-        private static readonly List<NetworkManager> peers = new List<NetworkManager>();
+        internal static readonly List<NetworkManager> peers = new List<NetworkManager>();
         private static ulong lastClientId;
 
         public static NetworkManager Singleton { get; private set; }
@@ -57,12 +56,7 @@ namespace Unity.Netcode
             Singleton = this;
             CustomMessagingManager = new CustomMessagingManager(this);
         }
-        private void OnDestroy()
-        {
-            peers.Remove(this);
-            if (Singleton == this)
-                Singleton = null;
-        }
+        private void OnDestroy() => peers.Remove(this);
 
         public bool StartHost()
         {
@@ -77,7 +71,6 @@ namespace Unity.Netcode
             peers.Add(this);
             return true;
         }
-        internal static NetworkManager Peer(ulong clientId) => peers.FirstOrDefault(p => p.LocalClientId == clientId);
 
         public void AddNetworkPrefab(GameObject prefab)
         {
@@ -107,7 +100,7 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             HandleNamedMessageDelegate handler = null;
-            if (NetworkManager.Peer(clientId)?.CustomMessagingManager.handlers.TryGetValue(messageName, out handler) == true)
+            if (NetworkManager.peers.FirstOrDefault(p => p.LocalClientId == clientId)?.CustomMessagingManager.handlers.TryGetValue(messageName, out handler) == true)
                 handler(owner.LocalClientId, new FastBufferReader(messageStream, Allocator.Temp));
         }
     }

@@ -205,9 +205,7 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
@@ -229,7 +227,7 @@ namespace UnityEngine
             }
             foreach (var coroutine in running.ToList())
             {
-                if (!coroutine.owner || !coroutine.owner.gameObject.activeInHierarchy || (coroutine.Ready && !coroutine.routine.MoveNext()))
+                if (!coroutine.owner || !coroutine.owner.gameObject.activeInHierarchy || !coroutine.routine.MoveNext())
                     running.Remove(coroutine);
             }
             foreach (var behaviour in behaviours.Where(b => b))
@@ -244,7 +242,6 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal IEnumerator routine;
 
-        internal bool Ready => !(routine.Current is AsyncOperation operation && !operation.isDone);
     }
 
     public class AsyncOperation
@@ -261,7 +258,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, GameObject> assets = new Dictionary<string, GameObject>();
 
-        // The bundle is a text listing: see src/personalboombox.
         public static AssetBundle LoadFromFile(string path)
         {
             var bundle = new AssetBundle();
@@ -296,10 +292,7 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public static Color white => new Color(1f, 1f, 1f);
-        public Color(float r, float g, float b, float a = 1f)
-        {
-            this.r = r; this.g = g; this.b = b; this.a = a;
-        }
+        public Color(float r, float g, float b, float a = 1f) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
     }
 
     public static class ColorUtility
@@ -323,7 +316,7 @@ namespace UnityEngine
     {
         public float x, y, z;
         public static Vector3 one => new Vector3(1f, 1f, 1f);
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     }
 
@@ -344,7 +337,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) => (this.width, this.height) = (width, height);
     }
 
     public static class ImageConversion
@@ -375,14 +368,14 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Mesh : Object { }
 
     public class Shader : Object
     {
-        public static Shader Find(string name) => new Shader { name = name };
+        public static Shader Find(string name) => new Shader();
     }
 
     public class Material : Object
@@ -390,8 +383,8 @@ namespace UnityEngine
         internal Renderer owner;
         public Color color = Color.white;
         public Texture mainTexture;
-        public Material(Shader shader) { name = shader.name; }
-        public Material(Material source) { name = source.name + " (Instance)"; color = source.color; mainTexture = source.mainTexture; }
+        public Material(Shader shader) { }
+        public Material(Material source) => (color, mainTexture) = (source.color, source.mainTexture);
     }
 
     public class MeshFilter : Component
@@ -423,7 +416,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class Canvas : Behaviour
+    public class Canvas : Component
     {
         public int sortingOrder;
     }
@@ -436,7 +429,7 @@ namespace UnityEngine
 
     public class AudioClip : Object { }
 
-    public class AudioSource : Behaviour
+    public class AudioSource : Component
     {
         private AnimationCurve[] curves = new AnimationCurve[4];
         public float volume = 1f;
@@ -510,7 +503,7 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
 
-        // Reads a local file as audio of the requested type.
+        // Reads a local file as audio of the requested type, at once.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             string path = uri.StartsWith("file://") ? uri.Substring(7) : uri;

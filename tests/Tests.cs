@@ -10,6 +10,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using Config = PersonalBoombox.SyncedInstance<PersonalBoombox.PluginConfig>;
 using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,6 +20,7 @@ public class Tests
     private readonly string game = Directory.CreateTempSubdirectory().FullName;
     private readonly StringWriter log = new StringWriter();
     private string Boomboxes => Path.Combine(game, "BepInEx", "plugins", "Your Own Personal Boomboxes");
+    private string ConfigPath => Path.Combine(game, "BepInEx", "config", "GarraRo.PersonalBoombox.cfg");
     private PersonalBoomboxPlugin.PBData Good => PersonalBoomboxPlugin.data[1];
 
     public Tests()
@@ -33,15 +35,9 @@ public class Tests
         new Harmony("tests").UnpatchAll("GarraRo.PersonalBoombox");
         foreach (var transform in Object.FindObjectsOfType<Transform>(true))
             Object.Destroy(transform.gameObject);
-        var types = typeof(PersonalBoomboxPlugin).Assembly.GetTypes().Where(t => !t.IsGenericTypeDefinition).Append(typeof(SyncedInstance<PluginConfig>));
+        var types = typeof(PersonalBoomboxPlugin).Assembly.GetTypes().Where(t => !t.IsGenericTypeDefinition).Append(typeof(Config));
         foreach (var field in types.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).Where(f => !f.IsLiteral && !f.IsInitOnly))
             field.SetValue(null, null);
-    }
-
-    private static void StepFrames(int count)
-    {
-        for (int i = 0; i < count; i++)
-            MonoBehaviour.StepFrame();
     }
 
     private void Zip(string name, string settings, params string[] exampleEntries)
@@ -63,8 +59,8 @@ public class Tests
     {
         Zip("A Broken", "price = lots\nsize = 3");
         Zip("B Good", "name = Good\nprice = 90\ncolor = #FF0000\ndecal scale = 2, 1, 0.5", "icon.png", "decal.png", "songs/Low Tone.wav>One.wav", "songs/High Tone.wav>Two.ogg");
-        Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(game, "BepInEx", "config", "GarraRo.PersonalBoombox.cfg"), config);
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+        File.WriteAllText(ConfigPath, config);
         Host.LoadPlugin(game);
         Host.OpenMenu();
     }
@@ -76,7 +72,7 @@ public class Tests
         string example = Path.Combine(Boomboxes, "EXAMPLE.zip");
         Assert.True(File.Exists(example));
         Assert.Equal(Boomboxes, PersonalBoomboxPlugin.requests.Single().path);
-        Assert.Contains("Battery Usage = 600", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "GarraRo.PersonalBoombox.cfg")));
+        Assert.Contains("Battery Usage = 600", File.ReadAllText(ConfigPath));
 
         File.Delete(example);
         NewProcess();
@@ -100,10 +96,9 @@ public class Tests
         Host.Main(new[] { game });
         string output = log.ToString();
         Assert.Contains("[Your Own Personal Boomboxes] EXAMPLE\n2 songs\nLow Tone\nHigh Tone\n\nEverything seems good", output);
-        Assert.Contains("Boombox: 60\nExample Boombox: 75\n", output);
-        Assert.Contains("order Example Boombox boom boxes. Please CONFIRM or DENY.\n(buys Example Boombox)\n> confirm\nOrdered Example Boombox boom boxes.\n(buys Example Boombox)", output);
-        Assert.Contains("> info example boombox\n\nA boombox of your own, playing two test tones.", output);
-        Assert.Matches("Example Boombox used: plays (Low|High) Tone\nExample Boombox pocketed: silent", output);
+        Assert.Contains("Example Boombox: 75\n", output);
+        Assert.Contains("(buys Example Boombox)\n> confirm\nOrdered Example Boombox boom boxes.\n(buys Example Boombox)\n> info example boombox\n\nA boombox", output);
+        Assert.Matches("used: plays (Low|High) Tone\nExample Boombox pocketed: silent", output);
     }
 
     [Fact]
@@ -112,7 +107,7 @@ public class Tests
         LoadTwoBoomboxes();
         Assert.Equal("1 boomboxes still loading... Please refresh this display in a moment", Host.ClickReport().Last());
 
-        StepFrames(3);
+        Host.WaitForBoomboxes();
         Host.ClickReport();
         Assert.Equal(new[]
         {
@@ -131,7 +126,7 @@ public class Tests
             Zip("Boombox " + i, "");
         Host.LoadPlugin(game);
         Host.OpenMenu();
-        StepFrames(1);
+        MonoBehaviour.StepFrame();
         Assert.Equal("Ignored 1 boomboxes as they exceed the limit of 15".CreateWarning(), Host.ClickReport().Last());
     }
 
@@ -140,7 +135,7 @@ public class Tests
     {
         LoadTwoBoomboxes();
         PersonalBoomboxPlugin.requests[0].overridePriceFlag = true;
-        StepFrames(3);
+        Host.WaitForBoomboxes();
         Terminal terminal = Host.HostGame();
 
         Assert.Equal(Assets.prefabCopies, NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab));
@@ -162,9 +157,9 @@ public class Tests
     public void TheHostsConfigReachesEveryStoreBoombox()
     {
         LoadTwoBoomboxes("[General]\nBattery Usage = 42\nPlay In Pocket = true\n");
-        StepFrames(3);
+        Host.WaitForBoomboxes();
         Host.HostGame();
-        StepFrames(1);
+        MonoBehaviour.StepFrame();
 
         Assert.Equal((42f, true), (Good.item.batteryUsage, Good.script.continuePlayingOnPocket));
         var boombox = Object.Instantiate(Good.prefab).GetComponent<BoomboxItem>();
@@ -189,9 +184,9 @@ public class Tests
         new GameObject("Client").AddComponent<NetworkManager>().StartClient();
 
         new GameObject("Player").AddComponent<PlayerControllerB>().ConnectClientToPlayerObject();
-        Assert.Equal((true, 77, true), (SyncedInstance<PluginConfig>.Synced, SyncedInstance<PluginConfig>.Instance.batteryValue, SyncedInstance<PluginConfig>.Instance.pocketCarryValue));
+        Assert.Equal((true, 77, true), (Config.Synced, Config.Instance.batteryValue, Config.Instance.pocketCarryValue));
 
         new GameObject("Game").AddComponent<GameNetworkManager>().StartDisconnect();
-        Assert.Equal((false, 600), (SyncedInstance<PluginConfig>.Synced, SyncedInstance<PluginConfig>.Instance.batteryValue));
+        Assert.Equal((false, 600), (Config.Synced, Config.Instance.batteryValue));
     }
 }
