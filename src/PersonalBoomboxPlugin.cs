@@ -165,7 +165,7 @@ namespace PersonalBoombox
                 int exceedCount = Assets.LimitExceedCounter;
                 // The limit warning is checked only when at least one boombox loaded.
                 if (exceedCount > 0)
-                    return string.Format("Ignored {0} boomboxes as they exceed the limit of {1}", exceedCount, 15).CreateWarning();
+                    return string.Format("Ignored {0} boomboxes as they exceed the limit of {1}", exceedCount, Assets.Limit).CreateWarning();
 
                 else return "Everything seems good";
             }
