@@ -556,11 +556,9 @@ namespace PersonalBoombox.Patches
 
             foreach (var boombox in PersonalBoomboxPlugin.data)
             {
-                bool isFinished = boombox.IsFinished;
-                bool isValid = boombox.IsValid;
                 // A boombox needs a script that has finished loading and at least one clip.
                 // Anything else stays out of the list.
-                if (isFinished && isValid)
+                if (boombox.IsFinished && boombox.IsValid)
                 {
                     __instance.allItemsList.itemsList.Add(boombox.item);
                 }
@@ -588,9 +586,7 @@ namespace PersonalBoombox.Patches
         {
             foreach(var element in PersonalBoomboxPlugin.data)
             {
-                bool isFinished = element.IsFinished;
-                bool isValid = element.IsValid;
-                if (isFinished && isValid)
+                if (element.IsFinished && element.IsValid)
                 {
                     AddToTerminal(ref __instance, element);
                 }
@@ -844,8 +840,7 @@ namespace PersonalBoombox.Patches
         }
         private static CompatibleNoun CopyNoun(CompatibleNoun target)
         {
-            var noun = new CompatibleNoun(CopyTerminalKeyword(target.noun), CopyTerminalNode(target.result));
-            return noun;
+            return new CompatibleNoun(CopyTerminalKeyword(target.noun), CopyTerminalNode(target.result));
         }
         private static CompatibleNoun[] CopyNouns(CompatibleNoun[] target)
         {
