@@ -495,11 +495,11 @@ namespace PersonalBoombox.Patches
             contentGameObject.SetActive(state);
         }
 
-        private static void PrintTransforms(Transform parent, int counter)
+        private static void PrintTransforms(Transform parent, int depth)
         {
             // One space of indent per depth. Canvases also show their sorting order, e.g. "  Root
             // (5)".
-            string prefix = new string(' ', counter);
+            string prefix = new string(' ', depth);
             var canvas = parent.GetComponent<Canvas>();
             string extra = canvas ? string.Format(" ({0})", canvas.sortingOrder) : string.Empty;
 
@@ -507,7 +507,7 @@ namespace PersonalBoombox.Patches
 
             foreach(Transform t in parent)
             {
-                PrintTransforms(t, counter + 1);
+                PrintTransforms(t, depth + 1);
             }
         }
     }
@@ -801,13 +801,13 @@ namespace PersonalBoombox.Patches
 
             // The info entry reuses the buy noun's keyword, so "buy <name>" and "info <name>"
             // resolve the same word object.
-            CompatibleNoun newCompatibleType = new CompatibleNoun(noun.noun, CopyTerminalNode(infoNoun.result));
-            newCompatibleType.result.displayText = '\n' + data.description + "\n\n";
+            CompatibleNoun infoCompatible = new CompatibleNoun(noun.noun, CopyTerminalNode(infoNoun.result));
+            infoCompatible.result.displayText = '\n' + data.description + "\n\n";
 
-            infoCompatibles.Add(newCompatibleType);
+            infoCompatibles.Add(infoCompatible);
             infoKeyword.compatibleNouns = infoCompatibles.ToArray();
 
-            // Do tihs at the end
+            // Do this at the end
 
             allKeywords.Add(keyword);
             __instance.terminalNodes.allKeywords = allKeywords.ToArray();
