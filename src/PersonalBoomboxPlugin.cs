@@ -131,8 +131,7 @@ namespace PersonalBoombox
         /// </summary>
         public static RequestData AddFromAssemblyDll(string dllPath)
         {
-            string target = Path.GetDirectoryName(dllPath);
-            return AddDirectory(target);
+            return AddDirectory(Path.GetDirectoryName(dllPath));
         }
         /// <summary>
         /// Returns null for a path already added. Otherwise returns the request so a caller can set
